@@ -353,10 +353,9 @@ namespace b2pmr
                     while(sr.Peek() >= 0) {
                         strTemp = sr.ReadLine();
                         strTemps = strTemp.Split(Convert.ToChar(0x01));
-                        // Lines with fewer fields than FIELD_MAX are skipped without notice. With
-                        // FIELD_MAX at 12, a line of exactly 12 fields passes this check but has
-                        // no index 12, so reading FIELD_UNREAD throws and the whole folder fails.
-                        if(strTemps.Length >= FIELD_MAX) {
+                        // Lines without field FIELD_MAX, the highest one read, are skipped
+                        // without notice.
+                        if(strTemps.Length > FIELD_MAX) {
                             mailData = new MailData();
                             mailData.folderName = strMBoxFolder;
                             mailData.fileName = strTemps[FIELD_FILE];
@@ -471,7 +470,7 @@ namespace b2pmr
                                 fs.Read(temp, 0, mailData.end - mailData.start);
                                 MemoryStream ms = new MemoryStream(temp);
                                 if(checkBoxSticky.Checked) {
-                                    sw.WriteLine(strSticky);
+                                    sw.WriteLine(textBoxSticky.Text);
                                 }
                                 sw.WriteLine("From: " + mailData.from);
                                 sw.WriteLine("送信日時: " + mailData.sendTime);
