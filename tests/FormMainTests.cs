@@ -260,7 +260,7 @@ namespace b2pmr
             lines = new[] { lines[0], shortLine.Substring(0, shortLine.LastIndexOf('\x01')), lines[1] };
             File.WriteAllLines(idx, lines, Encoding.GetEncoding(932));
             string bad = Path.Combine(inbox, "壊れた");
-            WriteFolder(bad, ("件名", Header + "本文\r\n", "0"));
+            Directory.CreateDirectory(bad);
             File.WriteAllText(Path.Combine(bad, "Folder.idx"), Line(0, 5, "件名", "XYZ"), Encoding.GetEncoding(932));
 
             using (FormMain form = Start()) {
