@@ -271,6 +271,7 @@ namespace b2pmr
             strDataDir = (string)RegKey.GetValue("DataDir");
             if(null == strDataDir || 0 == strDataDir.Length){
                 MessageBox.Show("Becky!のデータフォルダが見つかりませんでした。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                RegKey.Close();
                 return;
             }
             strCurMBox = (string)RegKey.GetValue("CurMBox");
@@ -281,6 +282,7 @@ namespace b2pmr
                 string[] mbDirs = System.IO.Directory.GetDirectories(strDataDir, "*.mb");
                 if(0 == mbDirs.Length) {
                     MessageBox.Show("Becky!のメールボックスフォルダが見つかりませんでした。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    RegKey.Close();
                     return;
                 }
                 strCurMBox = System.IO.Path.GetFileName(mbDirs[0]);
@@ -288,6 +290,7 @@ namespace b2pmr
 
             if(null == strCurMBox || 0 == strCurMBox.Length) {
                 MessageBox.Show("", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                RegKey.Close();
                 return;
             }
             RegKey.Close();
@@ -384,14 +387,14 @@ namespace b2pmr
                     sr.Close();
                 }
 
-                // Each message is taken to end where the next index entry starts, which relies on
-                // entries being in file order. If the next start is 0, start plus size is used
-                // instead.
+                // Each message is taken to end where the next index entry starts. If the next entry
+                // is in another .bmf file, or starts at 0 or before this one, start plus size is
+                // used instead.
                 for(i = 0; i < mailDataList.Count - 1; i++) {
                     MailData mailData1 = (MailData)mailDataList[i];
                     MailData mailData2 = (MailData)mailDataList[i + 1];
                     mailData1.end = mailData2.start;
-                    if(0 == mailData1.end) {
+                    if(0 == mailData1.end || mailData1.end < mailData1.start || mailData1.fileName != mailData2.fileName) {
                         mailData1.end = mailData1.start + mailData1.size;
                     }
                 }
@@ -460,14 +463,18 @@ namespace b2pmr
                             }
                             if(true == bOK) {
                                 string strFile = System.IO.Path.Combine(mailData.folderName, mailData.fileName) + ".bmf";
-                                FileStream fs = new System.IO.FileStream(
+                                byte[] temp;
+                                using(FileStream fs = new System.IO.FileStream(
                                         strFile,
-                                        System.IO.FileMode.Open
-                                    );
-                                fs.Seek(mailData.start, System.IO.SeekOrigin.Begin);
-                                // The message bytes run from start to end of the index entry.
-                                byte[] temp = new byte[mailData.end - mailData.start];
-                                fs.Read(temp, 0, mailData.end - mailData.start);
+                                        System.IO.FileMode.Open,
+                                        System.IO.FileAccess.Read,
+                                        System.IO.FileShare.ReadWrite
+                                    )) {
+                                    fs.Seek(mailData.start, System.IO.SeekOrigin.Begin);
+                                    // The message bytes run from start to end of the index entry.
+                                    temp = new byte[mailData.end - mailData.start];
+                                    fs.Read(temp, 0, mailData.end - mailData.start);
+                                }
                                 MemoryStream ms = new MemoryStream(temp);
                                 if(checkBoxSticky.Checked) {
                                     sw.WriteLine(textBoxSticky.Text);
@@ -511,7 +518,6 @@ namespace b2pmr
                                     sr.Close();
                                 }
                                 ms.Close();
-                                fs.Close();
                             }
                         }
                         sw.Close();

@@ -60,9 +60,9 @@ namespace b2pmr
             }
         }
 
-        static string Line(long start, int size, string subject, string flag)
+        static string Line(long start, int size, string subject, string flag, string file = "mail")
         {
-            return string.Join("\x01", start.ToString("X"), "1", "mail", subject, "山田 <yamada@example.jp>",
+            return string.Join("\x01", start.ToString("X"), "1", file, subject, "山田 <yamada@example.jp>",
                 "", "", "", Time.ToString("X"), "", "", size.ToString("X"), flag);
         }
 
@@ -160,6 +160,8 @@ namespace b2pmr
             WriteFolder(Path.Combine(inbox, "仕事"), ("出張報告", Header + "大阪へ行きました。\r\n", "0"));
 
             Dictionary<string, string[]> files;
+            // The mail client keeps its files open for writing while it runs.
+            using (new FileStream(Path.Combine(inbox, "mail.bmf"), FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
             using (FormMain form = Start()) {
                 files = Export(form, f => Find<CheckBox>(f, "checkBoxSticky").Checked = false);
             }
@@ -235,10 +237,11 @@ namespace b2pmr
         }
 
         [Fact]
-        public void ReadFolderIdx_EndsAtNextStart_OrStartPlusSize()
+        public void ReadFolderIdx_EndsAtNextStartInSameFile_OrStartPlusSize()
         {
             string idx = Path.Combine(root, "Folder.idx");
-            File.WriteAllText(idx, string.Join("\r\n", Line(0, 5, "a", "0"), Line(0x100, 0x20, "b", "0"), Line(0, 0x30, "c", "0")),
+            File.WriteAllText(idx, string.Join("\r\n", Line(0, 5, "a", "0"), Line(0x100, 0x20, "b", "0"),
+                Line(0x180, 0x30, "c", "0", "other"), Line(0x100, 0x10, "d", "0", "other"), Line(0, 0x30, "e", "0", "other")),
                 Encoding.GetEncoding(932));
             var mails = new ArrayList();
 
@@ -247,7 +250,7 @@ namespace b2pmr
                     .Invoke(form, new object[] { root, idx, mails });
                 Assert.True((bool)ok);
             }
-            Assert.Equal(new[] { 0x100, 0x120, 0x30 }, mails.Cast<FormMain.MailData>().Select(m => m.end));
+            Assert.Equal(new[] { 0x100, 0x120, 0x1B0, 0x110, 0x30 }, mails.Cast<FormMain.MailData>().Select(m => m.end));
         }
 
         [Fact]
