@@ -48,10 +48,10 @@ namespace b2pmr
         const int FIELD_FROM = 4;
         const int FIELD_SEND_TIME = 8;
         const int FIELD_SIZE = 11;
-        const int FIELD_UNREAD = 12;
+        const int FIELD_FLAG = 12;
         const int FIELD_MAX = 12;
 
-        const int UNREAD_FLAG = 0x0001;
+        const int READ_FLAG = 0x0001;
     
         /// <summary>
         /// 必要なデザイナ変数です。
@@ -376,10 +376,10 @@ namespace b2pmr
                             // named by FIELD_FILE.
                             mailData.start = int.Parse(strTemps[FIELD_ADDRESS], System.Globalization.NumberStyles.HexNumber);
                             mailData.size = int.Parse(strTemps[FIELD_SIZE], System.Globalization.NumberStyles.HexNumber);
-                            mailData.flag = strTemps[FIELD_UNREAD];
+                            mailData.flag = strTemps[FIELD_FLAG];
                             // The unread state comes from bit 0 of the hex flag field. A set bit
                             // means read, so "1" gives isUnread false and "0" gives true.
-                            mailData.isUnread = !Convert.ToBoolean(int.Parse(strTemps[FIELD_UNREAD], System.Globalization.NumberStyles.HexNumber) & UNREAD_FLAG);
+                            mailData.isUnread = !Convert.ToBoolean(int.Parse(strTemps[FIELD_FLAG], System.Globalization.NumberStyles.HexNumber) & READ_FLAG);
 
                             mailDataList.Add(mailData);
                         }
