@@ -295,11 +295,11 @@ namespace b2pmr
             }
             RegKey.Close();
 
-            string dataDir = System.IO.Path.Combine(strDataDir, strCurMBox);
+            string mboxDir = System.IO.Path.Combine(strDataDir, strCurMBox);
 
             // The inbox is always list item 0. Subfolders follow in directory order, so
             // FolderData.index must match the position in checkedListBoxDir.
-            string inboxFolderPath = System.IO.Path.Combine(dataDir, @"!!!!Inbox");
+            string inboxFolderPath = System.IO.Path.Combine(mboxDir, @"!!!!Inbox");
             string inboxIdxPath = System.IO.Path.Combine(inboxFolderPath, "Folder.idx");
 
             folderList = new ArrayList();
@@ -325,16 +325,16 @@ namespace b2pmr
 
             string[] inboxDirList = System.IO.Directory.GetDirectories(inboxFolderPath);
             foreach( string inboxDir in inboxDirList ) {
-                string strTemp = System.IO.Path.GetFileName(inboxDir);
+                string strFolderName = System.IO.Path.GetFileName(inboxDir);
                 // The #Attach directory is skipped because it is not listed as a mail folder.
-                if(0 != strTemp.CompareTo("#Attach")) {
+                if(0 != strFolderName.CompareTo("#Attach")) {
                     folderData = new FolderData();
                     folderData.index = index++;
                     folderData.fullPath = inboxDir;
-                    folderData.name = strTemp;
+                    folderData.name = strFolderName;
                     folderData.isCheck = false;
                     folderList.Add(folderData);
-                    checkedListBoxDir.Items.Add(strTemp, checkState);
+                    checkedListBoxDir.Items.Add(strFolderName, checkState);
                 }
             }
         }
@@ -345,8 +345,8 @@ namespace b2pmr
         /// </summary>
         private bool readFolderIdx(string strMBoxFolder, string strMBoxFile, ArrayList mailDataList)
         {
-            string strTemp;
-            string[] strTemps;
+            string strLine;
+            string[] strFields;
             MailData mailData;
             DateTime dt;
             int i;
@@ -354,32 +354,32 @@ namespace b2pmr
             try {
                 using(StreamReader sr = new System.IO.StreamReader(strMBoxFile, System.Text.Encoding.GetEncoding(932))) {
                     while(sr.Peek() >= 0) {
-                        strTemp = sr.ReadLine();
-                        strTemps = strTemp.Split(Convert.ToChar(0x01));
+                        strLine = sr.ReadLine();
+                        strFields = strLine.Split(Convert.ToChar(0x01));
                         // Lines without field FIELD_MAX, the highest one read, are skipped
                         // without notice.
-                        if(strTemps.Length > FIELD_MAX) {
+                        if(strFields.Length > FIELD_MAX) {
                             mailData = new MailData();
                             mailData.folderName = strMBoxFolder;
-                            mailData.fileName = strTemps[FIELD_FILE];
-                            mailData.title = strTemps[FIELD_TITLE];
-                            mailData.from = strTemps[FIELD_FROM];
+                            mailData.fileName = strFields[FIELD_FILE];
+                            mailData.title = strFields[FIELD_TITLE];
+                            mailData.from = strFields[FIELD_FROM];
                             dt = new DateTime(1970, 1, 1);
                             // The send time is a hex count of seconds since 1970-01-01. For
                             // example "5F5E1000" is 1600000000 seconds, which is then shown in
                             // local time.
-                            int num = int.Parse(strTemps[FIELD_SEND_TIME], System.Globalization.NumberStyles.HexNumber);
-                            dt = dt.AddSeconds(num).ToLocalTime();
+                            int sendSeconds = int.Parse(strFields[FIELD_SEND_TIME], System.Globalization.NumberStyles.HexNumber);
+                            dt = dt.AddSeconds(sendSeconds).ToLocalTime();
                             mailData.sendTime = string.Format("{0:D4}年{1:D2}月{2:D2}日{3:D2}時{4:D2}分{5:D2}秒", 
                                 dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second);
                             // The start offset and size are hex byte positions into the .bmf file
                             // named by FIELD_FILE.
-                            mailData.start = int.Parse(strTemps[FIELD_ADDRESS], System.Globalization.NumberStyles.HexNumber);
-                            mailData.size = int.Parse(strTemps[FIELD_SIZE], System.Globalization.NumberStyles.HexNumber);
-                            mailData.flag = strTemps[FIELD_FLAG];
+                            mailData.start = int.Parse(strFields[FIELD_ADDRESS], System.Globalization.NumberStyles.HexNumber);
+                            mailData.size = int.Parse(strFields[FIELD_SIZE], System.Globalization.NumberStyles.HexNumber);
+                            mailData.flag = strFields[FIELD_FLAG];
                             // The unread state comes from bit 0 of the hex flag field. A set bit
                             // means read, so "1" gives isUnread false and "0" gives true.
-                            mailData.isUnread = !Convert.ToBoolean(int.Parse(strTemps[FIELD_FLAG], System.Globalization.NumberStyles.HexNumber) & READ_FLAG);
+                            mailData.isUnread = !Convert.ToBoolean(int.Parse(strFields[FIELD_FLAG], System.Globalization.NumberStyles.HexNumber) & READ_FLAG);
 
                             mailDataList.Add(mailData);
                         }
@@ -391,11 +391,11 @@ namespace b2pmr
                 // is in another .bmf file, or starts at 0 or before this one, start plus size is
                 // used instead.
                 for(i = 0; i < mailDataList.Count - 1; i++) {
-                    MailData mailData1 = (MailData)mailDataList[i];
-                    MailData mailData2 = (MailData)mailDataList[i + 1];
-                    mailData1.end = mailData2.start;
-                    if(0 == mailData1.end || mailData1.end < mailData1.start || mailData1.fileName != mailData2.fileName) {
-                        mailData1.end = mailData1.start + mailData1.size;
+                    MailData curMailData = (MailData)mailDataList[i];
+                    MailData nextMailData = (MailData)mailDataList[i + 1];
+                    curMailData.end = nextMailData.start;
+                    if(0 == curMailData.end || curMailData.end < curMailData.start || curMailData.fileName != nextMailData.fileName) {
+                        curMailData.end = curMailData.start + curMailData.size;
                     }
                 }
                 // The last entry has no successor, so its end is always start plus size.
@@ -426,10 +426,10 @@ namespace b2pmr
                     string strMBoxFile = System.IO.Path.Combine(data.fullPath, "Folder.idx");
 
                     // The output folder is rebuilt and created for each checked folder.
-                    string strTempPath = System.IO.Path.Combine(comboBoxDrive.Text, textBoxFolder.Text);
-                    if(false == System.IO.Directory.Exists(strTempPath)) {
+                    string strOutputPath = System.IO.Path.Combine(comboBoxDrive.Text, textBoxFolder.Text);
+                    if(false == System.IO.Directory.Exists(strOutputPath)) {
                         try {
-                            System.IO.Directory.CreateDirectory(strTempPath);
+                            System.IO.Directory.CreateDirectory(strOutputPath);
                         }
                         catch {
                             System.Windows.Forms.MessageBox.Show("保存先が作成できません。", "エラー", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -439,7 +439,7 @@ namespace b2pmr
                         }
                     }
                     // The export file is named after the folder and overwritten on every run.
-                    string strExportPath =  System.IO.Path.Combine(strTempPath, System.IO.Path.GetFileNameWithoutExtension(data.name) + ".txt");
+                    string strExportPath =  System.IO.Path.Combine(strOutputPath, System.IO.Path.GetFileNameWithoutExtension(data.name) + ".txt");
 
                     mailDataList = new ArrayList();
                     // A failed read stops the whole export, and files written for earlier folders
@@ -463,7 +463,7 @@ namespace b2pmr
                             }
                             if(true == bOK) {
                                 string strFile = System.IO.Path.Combine(mailData.folderName, mailData.fileName) + ".bmf";
-                                byte[] temp;
+                                byte[] mailBytes;
                                 using(FileStream fs = new System.IO.FileStream(
                                         strFile,
                                         System.IO.FileMode.Open,
@@ -472,10 +472,10 @@ namespace b2pmr
                                     )) {
                                     fs.Seek(mailData.start, System.IO.SeekOrigin.Begin);
                                     // The message bytes run from start to end of the index entry.
-                                    temp = new byte[mailData.end - mailData.start];
-                                    fs.Read(temp, 0, mailData.end - mailData.start);
+                                    mailBytes = new byte[mailData.end - mailData.start];
+                                    fs.Read(mailBytes, 0, mailData.end - mailData.start);
                                 }
-                                MemoryStream ms = new MemoryStream(temp);
+                                MemoryStream ms = new MemoryStream(mailBytes);
                                 if(checkBoxSticky.Checked) {
                                     sw.WriteLine(textBoxSticky.Text);
                                 }
@@ -486,12 +486,12 @@ namespace b2pmr
                                 // Message text is decoded as ISO-2022-JP, code page 50222, while
                                 // the export is written as Shift_JIS, code page 932.
                                 using(StreamReader sr = new System.IO.StreamReader(ms, System.Text.Encoding.GetEncoding(50222))) {
-                                    bool check = true;
+                                    bool isHeader = true;
                                     while(true) {
-                                        string str = sr.ReadLine();
+                                        string strLine = sr.ReadLine();
                                         // A line that begins with a NUL character marks padding
                                         // after the message and ends the read.
-                                        if(null == str || (0 < str.Length && 0 == str[0])) {
+                                        if(null == strLine || (0 < strLine.Length && 0 == strLine[0])) {
                                             break;
                                         }
                                         else {
@@ -500,17 +500,17 @@ namespace b2pmr
                                             // header seen before that line writes the
                                             // deleted-message notice and drops the rest of the
                                             // message.
-                                            if(true == check) {
-                                                if(0 == str.Length) {
-                                                    check = false;
+                                            if(true == isHeader) {
+                                                if(0 == strLine.Length) {
+                                                    isHeader = false;
                                                 }
-                                                if(0 == str.CompareTo("Content-Transfer-Encoding: base64")) {
+                                                if(0 == strLine.CompareTo("Content-Transfer-Encoding: base64")) {
                                                     sw.WriteLine(strMsgDeleted);
                                                     break;
                                                 }
                                             }
                                             else {
-                                                sw.WriteLine(str);
+                                                sw.WriteLine(strLine);
                                                 sw.Flush();
                                             }
                                         }
