@@ -300,7 +300,6 @@ namespace b2pmr
             // The inbox is always list item 0. Subfolders follow in directory order, so
             // FolderData.index must match the position in checkedListBoxDir.
             string inboxFolderPath = System.IO.Path.Combine(mboxDir, @"!!!!Inbox");
-            string inboxIdxPath = System.IO.Path.Combine(inboxFolderPath, "Folder.idx");
 
             folderList = new ArrayList();
             FolderData folderData = new FolderData();
